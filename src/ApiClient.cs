@@ -253,7 +253,9 @@ namespace GalteZa
         /// Every endpoint property below is computed on each read, so a change to IsDevMode takes
         /// effect on the next request.
         /// </summary>
-        public static string ServerBase => IsDevMode ? "https://helpdesk.example/qualefen-dev" : "https://support.helpdesk.example";
+        /// <remarks>The environment variable GALTEZA_SERVER, when set, replaces it (a server on this machine).</remarks>
+        public static string ServerBase => Environment.GetEnvironmentVariable("GALTEZA_SERVER")
+            ?? (IsDevMode ? "https://helpdesk.example/qualefen-dev" : "https://support.helpdesk.example");
         public static string TicketUrl    => ServerBase + "/ticket_client.php";
         public static string IdentifyUrl  => ServerBase + "/api/client_info.php?action=identify";
         public static string VersionUrl   => ServerBase + "/api/client_info.php?action=version";
@@ -300,7 +302,7 @@ namespace GalteZa
                 if (expectGen >= 0 && snap.gen != expectGen) return null;
                 // With auth false (enrollment), the key is empty, so neither the header nor the
                 // token field is added.
-                var key = auth ? snap.key : "";
+                var key = auth ? snap.deviceKey : "";
                 // Legacy bound-token path (no device key) - the token travels in the body.
                 if (auth && key.Length != 43)
                     fields.Insert(0, new KeyValuePair<string, string>("token", snap.token));

@@ -25,6 +25,14 @@ namespace GalteZa
 
         private bool _realClose  = false;
         private string _currentUrl = "";
+        // The newer version CheckUpdateAsync found; null while none is known.
+        private VersionInfo? _update;
+
+        /// <summary>
+        /// True only while the page's origin is the server's; the bridge's calls, which arrive off
+        /// the UI thread, read this instead of the WebView.
+        /// </summary>
+        public bool PageTrusted { get; private set; }
 
         public MainForm(Config cfg, SystemInfo si)
         {
@@ -203,7 +211,8 @@ namespace GalteZa
                 // Exposes the bridge only to pages whose scheme and host match ServerBase. On any
                 // other origin it is removed, so that page cannot call open_remote_tool or
                 // open_settings.
-                if (IsServerUri(e.Uri))
+                PageTrusted = IsServerUri(e.Uri);
+                if (PageTrusted)
                     _webView.CoreWebView2.AddHostObjectToScript("qualefenBridge", _bridge);
                 else
                     _webView.CoreWebView2.RemoveHostObjectFromScript("qualefenBridge");
@@ -451,6 +460,7 @@ namespace GalteZa
                 if (!IsNewerVersion(info.Version, ApiClient.CurrentVer))
                     return;
 
+                _update = info;
                 var ver  = info.Version;
                 var url  = info.DownloadUrl;
                 var force = info.ForceUpdate;
@@ -501,6 +511,71 @@ namespace GalteZa
             // Equal versions are not newer, so no banner is shown.
             return false;
         }
+
+        // ── bridge calls ───────────────────────────────────────────────────────
+        /// <summary>Runs a on the UI thread; skipped when the form is disposed or has no handle yet.</summary>
+        public void Ui(Action a)
+        {
+            if (!IsDisposed && IsHandleCreated) BeginInvoke(a);
+        }
+
+        public void Notify(string title, string body) =>
+            Ui(() => { try { _trayIcon.ShowBalloonTip(4000, title, body, ToolTipIcon.Info); } catch { } });
+
+        /// <summary>True when Windows' app theme is dark; false when that can't be read.</summary>
+        public static bool OsDark()
+        {
+            try
+            {
+                using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+                    @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
+                return key?.GetValue("AppsUseLightTheme") is int v && v == 0;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>The known newer version for client_caps' "update", or null when there is none.</summary>
+        public object? UpdateInfo()
+        {
+            var u = _update;
+            if (u == null) return null;
+            return new { version = u.Version, force = u.ForceUpdate, in_app = Updater.CanInstallInApp(u), changelog = u.Changelog };
+        }
+
+        /// <summary>
+        /// Downloads and starts the installer in-app where that is allowed, showing the percent on
+        /// the loading overlay; otherwise, or when it fails, tells why and opens the download page.
+        /// </summary>
+        public async void InstallUpdate()
+        {
+            var u = _update;
+            if (u == null) return;
+            if (Updater.CanInstallInApp(u)) ShowLoading("در حال دانلود به‌روزرسانی...");
+            var (path, error) = await Updater.DownloadAsync(u,
+                pct => Ui(() => _loadLabel.Text = $"در حال دانلود به‌روزرسانی... {pct}%"));
+            if (path != null && Updater.RunInstaller(path)) { ExitApp(); return; }
+            HideOverlay();
+            Notify("ObneTra Support Client", path == null ? error : "اجرای نصّاب ممکن نشد");
+            Updater.OpenDownloadPage(u);
+        }
+
+        public void RefreshDiag() => Task.Run(() => _si.CollectNetDiag());
+
+        /// <summary>
+        /// After the user confirms the capture, hands it to the page as window._qualefen_screenshot
+        /// (target and a JPEG data URL); nothing is sent when the user cancels.
+        /// </summary>
+        public void TakeScreenshot(string target) => Ui(() =>
+        {
+            try
+            {
+                var jpg = ScreenshotForm.CaptureAndConfirm(this);
+                if (jpg == null) return;
+                var shot = JsonSerializer.Serialize(new { target, image = "data:image/jpeg;base64," + Convert.ToBase64String(jpg) });
+                _webView.CoreWebView2.ExecuteScriptAsync($"window._qualefen_screenshot={shot};");
+            }
+            catch { }
+        });
 
         // ── helpers ────────────────────────────────────────────────────────────
         private static Icon LoadAppIcon()

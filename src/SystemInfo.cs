@@ -287,6 +287,12 @@ namespace GalteZa
             return "نامشخص";
         }
 
+        /// <summary>
+        /// The environment variable GALTEZA_PROBE, when set, replaces each fixed outside address
+        /// contacted here (the route probe, the reachability probes and the public-IP lookup).
+        /// </summary>
+        private static string? ProbeHost => Environment.GetEnvironmentVariable("GALTEZA_PROBE");
+
         private static string GetLocalIp()
         {
             try
@@ -297,7 +303,7 @@ namespace GalteZa
                     System.Net.Sockets.ProtocolType.IP);
                 // Connect on a UDP socket sends no packet; it only makes the OS choose a route, so
                 // LocalEndPoint shows the address of the outgoing interface.
-                s.Connect("8.8.8.8", 80);
+                s.Connect(ProbeHost ?? "8.8.8.8", 80);
                 if (s.LocalEndPoint is System.Net.IPEndPoint ep)
                     return ep.Address.ToString();
             }
@@ -334,6 +340,21 @@ namespace GalteZa
         }
 
         /// <summary>
+        /// Everything InjectDiagData shows, with screen, identity, addresses and the NetDiag
+        /// entries, as one JSON object for the page's get_diag.
+        /// </summary>
+        public string DiagJson()
+        {
+            var d = new Dictionary<string, object>
+            {
+                ["windows"] = WindowsVersion, ["cpu"] = CpuName, ["ram"] = RamInfo, ["disk"] = DiskInfo,
+                ["uptime"] = Uptime, ["screen"] = ScreenRes, ["computer"] = ComputerName, ["user"] = WindowsUser,
+                ["domain"] = AdDomain, ["local_ip"] = LocalIp, ["public_ip"] = PublicIp, ["net"] = NetDiag,
+            };
+            return System.Text.Json.JsonSerializer.Serialize(d);
+        }
+
+        /// <summary>
         /// Blocks the caller for up to 4 s; on any failure PublicIp keeps its earlier value, which
         /// is empty at first.
         /// </summary>
@@ -343,7 +364,7 @@ namespace GalteZa
             {
                 using var http = new System.Net.Http.HttpClient()
                 { Timeout = TimeSpan.FromSeconds(4) };
-                PublicIp = http.GetStringAsync("https://api.ipify.org")
+                PublicIp = http.GetStringAsync(ProbeHost is { } p ? $"http://{p}/" : "https://api.ipify.org")
                                .Result.Trim();
             }
             catch { }
@@ -403,8 +424,8 @@ namespace GalteZa
                 ? (Ping(gw) ? $"موفق ✔ ({gw})" : $"ناموفق ✖ ({gw})")
                 : "گیتوی پیدا نشد";
             // Internet reachability is judged by TCP connects, not ICMP; see Ping.
-            diag["ping_net"] = Ping("4.2.2.4")          ? "دارد ✔" : "ندارد ✖";
-            diag["ping_ir"]  = Ping("217.218.127.127")  ? "دارد ✔" : "ندارد ✖";
+            diag["ping_net"] = Ping(ProbeHost ?? "4.2.2.4")          ? "دارد ✔" : "ندارد ✖";
+            diag["ping_ir"]  = Ping(ProbeHost ?? "217.218.127.127")  ? "دارد ✔" : "ندارد ✖";
 
             // ---- 4. پروکسی ----
             try
