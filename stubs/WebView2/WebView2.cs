@@ -35,7 +35,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         internal void Show(string page, bool ok)
         {
-            _text.Text = Regex.Replace(Regex.Replace(page, "<(script|style)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), "<[^>]+>", " ").Trim();
+            _text.Text = System.Net.WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(page, "<(script|style)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), "<[^>]+>", " ")).Trim();
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok));
         }
     }

@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# The test command (README): restores and builds with the network, then runs every test under
+# Xvfb inside a network namespace that holds only loopback, with a config folder of its own.
+# Prints the runner's totals; exits non-zero on a failure. Needs root (unshare -n), mono, Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build GalteZa.Tests/GalteZa.Tests.csproj -nologo -v q -clp:ErrorsOnly
+runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools" -name xunit.console.exe -path '*net48*' | head -1)"
+export XDG_CONFIG_HOME="$(mktemp -d)"
+trap 'rm -rf "$XDG_CONFIG_HOME"' EXIT
+unshare -n bash -c '
+  set -e
+  ip link set lo up
+  Xvfb :93 -screen 0 1280x1024x24 -nolisten tcp & xvfb=$!
+  trap "kill $xvfb 2>/dev/null || true" EXIT
+  sleep 1
+  DISPLAY=:93 GALTEZA_SERVER=http://127.0.0.1 GALTEZA_PROBE=127.0.0.1 \
+    mono "$0" GalteZa.Tests/bin/Debug/net48/GalteZa.Tests.dll -noshadow "$@"
+' "$runner" "$@"
