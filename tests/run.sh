@@ -11,9 +11,6 @@ trap 'rm -rf "$XDG_CONFIG_HOME"' EXIT
 unshare -n bash -c '
   set -e
   ip link set lo up
-  Xvfb :93 -screen 0 1280x1024x24 -nolisten tcp & xvfb=$!
-  trap "kill $xvfb 2>/dev/null || true" EXIT
-  sleep 1
-  DISPLAY=:93 GALTEZA_SERVER=http://127.0.0.1 GALTEZA_PROBE=127.0.0.1 \
+  GALTEZA_SERVER=http://127.0.0.1 GALTEZA_PROBE=127.0.0.1 xvfb-run -a -s "-screen 0 1280x1024x24 -nolisten tcp" \
     mono "$0" GalteZa.Tests/bin/Debug/net48/GalteZa.Tests.dll -noshadow "$@"
 ' "$runner" "$@"

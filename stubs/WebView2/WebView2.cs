@@ -35,7 +35,9 @@ namespace Microsoft.Web.WebView2.WinForms
 
         internal void Show(string page, bool ok)
         {
-            _text.Text = System.Net.WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(page, "<(script|style)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), "<[^>]+>", " ")).Trim();
+            var text = Regex.Replace(page, "<(script|style)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, "<(br|/tr|/h\\d|/p|/div)[^>]*>", "\r\n", RegexOptions.IgnoreCase);
+            _text.Text = System.Net.WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]+>", " ")).Trim();
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok));
         }
     }

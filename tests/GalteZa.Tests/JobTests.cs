@@ -104,24 +104,32 @@ namespace GalteZa.Tests
         readonly Server s = Server.Shared;
 
         [Fact]
-        public async Task NewCompanyCodeSwitchesCompanyWipesTheOldKeyAndEnrollsAgain()
+        public async Task TrayMenuSettingsSwitchesTheCompanyWipesTheOldKeyAndEnrollsAgain()
         {
             var cfg = s.Cfg(0);
             Assert.True(await DeviceAuth.EnrollAsync(cfg, s.Si));
             var oldKey = cfg.DeviceKeyEnc;
+            var token2 = (string)s.Company(1)["token"]!;
             Ui.Run(() =>
             {
-                using var f = new SettingsForm(cfg, s.Si);
+                using var f = new MainForm(cfg, s.Si);
                 f.Show();
-                Ui.Field<TextBox>(f, "_txtCode").Text = "alb-02";
-                Ui.Click(f, "_btnSearch");
-                Assert.True(Ui.Pump(() => Ui.Field<IdentifyResult?>(f, "_company") != null));
-                Ui.Click(f, "_btnSave");
-                Assert.Equal(DialogResult.OK, f.DialogResult);
+                Assert.True(Ui.Pump(() => !Ui.Field<Panel>(f, "_loadOverlay").Visible));
+                Ui.WhenOpen<SettingsForm>(d =>
+                {
+                    Ui.Field<TextBox>(d, "_txtCode").Text = "alb-02";
+                    Ui.Click(d, "_btnSearch");
+                    Assert.True(Ui.Pump(() => Ui.Field<IdentifyResult?>(d, "_company") != null));
+                    Ui.Click(d, "_btnSave");
+                });
+                Ui.Field<ContextMenuStrip>(f, "_trayMenu").Items[1].PerformClick();   // تنظیمات
+                Assert.Equal(2, cfg.CompanyId);
+                Assert.NotEqual(oldKey, cfg.DeviceKeyEnc);
+                var web = Ui.Field<WebView2>(f, "_webView");
+                Assert.True(Ui.Pump(() => web.CoreWebView2.Source.Contains("token=" + token2) && !Ui.Field<Panel>(f, "_loadOverlay").Visible));
             });
-            Assert.Equal(2, cfg.CompanyId);
-            Assert.NotEqual(oldKey, cfg.DeviceKeyEnc);
             Assert.True(Ui.Pump(() => DeviceAuth.HasDevice(cfg), 20000));
+            Assert.Contains("[helpdesk] enroll token=" + token2, s.Output());
             Assert.Equal(2, Config.Load().CompanyId);
         }
     }
@@ -150,6 +158,7 @@ namespace GalteZa.Tests
                 Ui.Field<WebView2>(f, "_webView").CoreWebView2.Navigate("http://127.0.0.1:" + Server.FreePort() + "/");
                 Assert.False(f.PageTrusted);
                 int mark = s.Mark();
+                var before = Application.OpenForms.OfType<Form>().ToList();
                 Assert.Equal("{}", b.client_caps());
                 Assert.Equal("{}", b.get_diag());
                 b.open_settings();
@@ -159,7 +168,7 @@ namespace GalteZa.Tests
                 b.take_screenshot("x");
                 b.install_update();
                 Ui.Pump(() => false, 1500);
-                Assert.Empty(Application.OpenForms.OfType<Form>().Where(x => !(x is MainForm)));
+                Assert.Empty(Application.OpenForms.OfType<Form>().Except(before));
                 Assert.DoesNotContain("_qualefen_screenshot", s.Output(mark));
             });
             Assert.False(File.Exists(started));
@@ -200,6 +209,9 @@ namespace GalteZa.Tests
                 b.open_remote_tool("rustdesk");
                 Assert.True(Ui.Pump(() => File.Exists(started)));
 
+                b.show_notification("عنوان", "متن");
+                Assert.True(Ui.Pump(() => Ui.Shown("متن")));
+
                 int mark = s.Mark();
                 b.refresh_diag();
                 Assert.True(Ui.Pump(() => diags > 0 && s.Output(mark).Contains("window._qualefen_diag=")));
@@ -226,7 +238,7 @@ namespace GalteZa.Tests
                     Assert.Equal("9.9.9", (string)caps["update"]!["version"]!);
                     Assert.False((bool)caps["update"]!["in_app"]!);
                     b.install_update();
-                    Ui.Pump(() => false, 500);
+                    Assert.True(Ui.Pump(() => Ui.Shown("آپدیت درون‌برنامه‌ای برای این نسخه فعال نیست")));
                     Assert.False(Ui.Field<Panel>(f, "_loadOverlay").Visible);
                 });
             }

@@ -138,6 +138,9 @@ namespace GalteZa.Tests
             timer.Start();
         }
 
+        /// <summary>Whether a window (a tray balloon among them) shows this text.</summary>
+        public static bool Shown(string text) => Application.OpenForms.OfType<Form>().Any(f => f.Visible && f.Text == text);
+
         public static T Field<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
