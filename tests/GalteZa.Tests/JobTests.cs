@@ -106,8 +106,7 @@ namespace GalteZa.Tests
         [Fact]
         public async Task TrayMenuSettingsSwitchesTheCompanyWipesTheOldKeyAndEnrollsAgain()
         {
-            var cfg = s.Cfg(0);
-            Assert.True(await DeviceAuth.EnrollAsync(cfg, s.Si));
+            var cfg = await s.Enrolled();
             var oldKey = cfg.DeviceKeyEnc;
             var token2 = (string)s.Company(1)["token"]!;
             Ui.Run(() =>
@@ -285,9 +284,8 @@ namespace GalteZa.Tests
         [Fact]
         public async Task RevokedDeviceIsWipedOnItsNextCallAndRejectedFiresOnce()
         {
-            var a = s.Cfg(); var b = s.Cfg();
-            Assert.True(await DeviceAuth.EnrollAsync(a, s.Si));
-            Assert.True(await DeviceAuth.EnrollAsync(b, s.Si));
+            var a = await s.Enrolled();
+            var b = await s.Enrolled();
             var fired = new List<string>();
             Action<string> onRejected = e => fired.Add(e);
             DeviceAuth.ResetRejected();
@@ -310,13 +308,6 @@ namespace GalteZa.Tests
     {
         readonly Server s = Server.Shared;
 
-        async Task<Config> Enrolled()
-        {
-            var cfg = s.Cfg();
-            Assert.True(await DeviceAuth.EnrollAsync(cfg, s.Si));
-            return cfg;
-        }
-
         [Fact]
         public async Task IdentifyFindsACompanyByCode()
         {
@@ -329,13 +320,13 @@ namespace GalteZa.Tests
         [Fact]
         public async Task PortalSessionIsA43CharacterSession()
         {
-            Assert.Equal(43, (await DeviceAuth.PortalSessionAsync(await Enrolled(), s.Si))!.Length);
+            Assert.Equal(43, (await DeviceAuth.PortalSessionAsync(await s.Enrolled(), s.Si))!.Length);
         }
 
         [Fact]
         public async Task HeartbeatSendsTheResourceSnapshot()
         {
-            var cfg = await Enrolled();
+            var cfg = await s.Enrolled();
             int mark = s.Mark();
             await ApiClient.HeartbeatAsync(cfg, s.Si);
             var line = s.Output(mark).Split('\n').Single(l => l.StartsWith("[helpdesk] heartbeat "));
@@ -348,7 +339,7 @@ namespace GalteZa.Tests
         [Fact]
         public async Task AlertsAreFetchedAndAnAckedOneIsNotSentAgain()
         {
-            var cfg = await Enrolled();
+            var cfg = await s.Enrolled();
             s.Edit(d => d["alerts"] = JsonNode.Parse("[{\"id\":5,\"kind\":\"message\",\"title\":\"Hi\"},{\"id\":6,\"kind\":\"reboot\"}]"));
             try
             {

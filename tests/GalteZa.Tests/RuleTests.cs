@@ -57,8 +57,7 @@ namespace GalteZa.Tests
         [Fact]
         public async Task AckIsEmptyForExpiredOrCancelledElseItGivesTheCode()
         {
-            var cfg = s.Cfg();
-            Assert.True(await DeviceAuth.EnrollAsync(cfg, s.Si));
+            var cfg = await s.Enrolled();
             s.Edit(d => d["alerts"] = JsonNode.Parse("[{\"id\":7,\"kind\":\"message\",\"status\":\"expired\"},{\"id\":8,\"kind\":\"message\",\"status\":\"cancelled\"}]"));
             try
             {

@@ -9,6 +9,7 @@ using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using GalteZa;
 using HelpdeskServerStub;
@@ -71,6 +72,13 @@ namespace GalteZa.Tests
             FullName = "Test User", SetupDone = true, CompanyId = (int)Company(i)["id"]!,
             CompanyName = (string)Company(i)["name"]!, ApiToken = (string)Company(i)["token"]!,
         };
+
+        public async Task<Config> Enrolled()
+        {
+            var cfg = Cfg();
+            Assert.True(await DeviceAuth.EnrollAsync(cfg, Si));
+            return cfg;
+        }
 
         public void Reset() => File.WriteAllText(Data, _original);
 
