@@ -5,7 +5,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build GalteZa.Tests/GalteZa.Tests.csproj -nologo -v q -clp:ErrorsOnly
-runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools" -name xunit.console.exe -path '*net48*' | head -1)"
+packages="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export XDG_CONFIG_HOME="$(mktemp -d)"
 trap 'rm -rf "$XDG_CONFIG_HOME"' EXIT
 unshare -n bash -c '
