@@ -5,7 +5,8 @@
  * code is looked up through ApiClient.IdentifyAsync from the Search button (or Enter in the code
  * box), and SetResult shows the outcome the same way the setup dialog does while keeping _company
  * current. Save writes the name and phone, switches the device to the found company when it
- * differs from the saved one, saves the config and closes with an OK result.
+ * differs from the saved one, saves the config and closes with an OK result. Titles, labels and
+ * text boxes come from SetupForm's helpers.
  */
 using System;
 using System.Drawing;
@@ -91,18 +92,18 @@ namespace GalteZa
             };
             body.Controls.Add(frame);
 
-            frame.Controls.Add(MakeTitle("اطلاعات شما"));
-            frame.Controls.Add(MakeSep());
-            frame.Controls.Add(MakeLbl("نام و نام خانوادگی *", true));
-            _txtName = MakeEntry(_cfg.FullName);
+            frame.Controls.Add(SetupForm.MakeTitle("اطلاعات شما"));
+            frame.Controls.Add(SetupForm.MakeSep());
+            frame.Controls.Add(SetupForm.MakeLbl("نام و نام خانوادگی *", true));
+            _txtName = SetupForm.MakeEntry(_cfg.FullName);
             frame.Controls.Add(_txtName);
-            frame.Controls.Add(MakeLbl("شماره تماس اضطراری"));
-            _txtPhone = MakeEntry(_cfg.EmergencyPhone);
+            frame.Controls.Add(SetupForm.MakeLbl("شماره تماس اضطراری"));
+            _txtPhone = SetupForm.MakeEntry(_cfg.EmergencyPhone);
             frame.Controls.Add(_txtPhone);
 
-            frame.Controls.Add(MakeTitle("شرکت"));
-            frame.Controls.Add(MakeSep());
-            _companyLabel = MakeLbl("شرکت فعلی: " + (_cfg.CompanyName.Length > 0 ? _cfg.CompanyName : "شناسایی‌نشده"), true);
+            frame.Controls.Add(SetupForm.MakeTitle("شرکت"));
+            frame.Controls.Add(SetupForm.MakeSep());
+            _companyLabel = SetupForm.MakeLbl("شرکت فعلی: " + (_cfg.CompanyName.Length > 0 ? _cfg.CompanyName : "شناسایی‌نشده"), true);
             frame.Controls.Add(_companyLabel);
 
             // نتیجه شناسایی
@@ -126,7 +127,7 @@ namespace GalteZa
             _resultPanel.Controls.Add(_resultLabel);
             frame.Controls.Add(_resultPanel);
 
-            frame.Controls.Add(MakeLbl("کد شرکت جدید:"));
+            frame.Controls.Add(SetupForm.MakeLbl("کد شرکت جدید:"));
 
             // ردیف کد + جستجو — چسبیده به راست
             var row = new Panel { Height = 40, Margin = new Padding(0, 4, 0, 2) };
@@ -237,46 +238,5 @@ namespace GalteZa
                 _resultPanel.BackColor = Theme.RedSoft;
             }
         }
-
-        // ── Helpers ──────────────────────────────────────────────────
-
-        private static Label MakeTitle(string text) => new Label
-        {
-            Text = text,
-            Font = AppFont.Get(11, FontStyle.Bold),
-            ForeColor = Theme.Ink,
-            Height = 34,
-            TextAlign = ContentAlignment.MiddleLeft,
-            RightToLeft = RightToLeft.Yes,
-            Margin = new Padding(0, 4, 0, 2)
-        };
-
-        private static Panel MakeSep() => new Panel
-        {
-            Height = 1,
-            BackColor = Theme.Line,
-            Margin = new Padding(0, 0, 0, 8)
-        };
-
-        private static Label MakeLbl(string text, bool bold = false) => new Label
-        {
-            Text = text,
-            Font = AppFont.Get(10, bold ? FontStyle.Bold : FontStyle.Regular),
-            ForeColor = Theme.Ink2,
-            Height = 24,
-            TextAlign = ContentAlignment.MiddleLeft,
-            RightToLeft = RightToLeft.Yes,
-            Margin = new Padding(0, 4, 0, 2)
-        };
-
-        private static TextBox MakeEntry(string value = "") => Theme.Input(new TextBox
-        {
-            Text = value,
-            Font = AppFont.Get(10),
-            RightToLeft = RightToLeft.Yes,
-            Height = 32,
-            BorderStyle = BorderStyle.FixedSingle,
-            Margin = new Padding(0, 0, 0, 10)
-        });
     }
 }

@@ -420,7 +420,7 @@ namespace GalteZa
 
         // ── Helpers ──────────────────────────────────────────────────
 
-        private static Label MakeTitle(string text) => new Label
+        internal static Label MakeTitle(string text) => new Label
         {
             Text = text,
             Font = AppFont.Get(11, FontStyle.Bold),
@@ -431,7 +431,7 @@ namespace GalteZa
             Margin = new Padding(0, 4, 0, 2)
         };
 
-        private static Panel MakeSep() => new Panel
+        internal static Panel MakeSep() => new Panel
         {
             Height = 1,
             BackColor = Theme.Line,
@@ -442,7 +442,7 @@ namespace GalteZa
         /// Small labels use an 8-point font with the lighter ink, and other labels use 10 point, in
         /// bold when asked.
         /// </summary>
-        private static Label MakeLbl(string text, bool bold = false, bool small = false) => new Label
+        internal static Label MakeLbl(string text, bool bold = false, bool small = false) => new Label
         {
             Text = text,
             Font = AppFont.Get(small ? 8 : 10, bold ? FontStyle.Bold : FontStyle.Regular),
@@ -453,7 +453,7 @@ namespace GalteZa
             Margin = new Padding(0, 4, 0, 2)
         };
 
-        private static TextBox MakeEntry(string value = "") => Theme.Input(new TextBox
+        internal static TextBox MakeEntry(string value = "") => Theme.Input(new TextBox
         {
             Text = value,
             Font = AppFont.Get(10),
