@@ -4,9 +4,11 @@
  * It serves /ticket_client.php (an HTML page showing the values it was given), the actions of
  * /api/client_info.php (identify, enroll, portal_session, alerts, alert_ack, heartbeat, version)
  * and GET / (the caller's address, for the public-IP lookup). Companies, version info, queued
- * alerts and revoked device ids come from the JSON data file, read on every request; enrolled
- * devices, used nonces and acknowledgements live in memory. Each request's action and fields are
- * printed to standard output.
+ * alerts and revoked device ids come from the JSON data file, read on every request. Enrolled
+ * devices (key, emergency secret, company, hardware id, the nonce and token they enrolled with) are
+ * kept in devices.json beside the data file: read at start, written on each enrollment; deleting it
+ * forgets them all. Acknowledgements live in memory. Each request's action and fields are printed
+ * to standard output.
  */
 using System;
 using System.Collections.Generic;
@@ -23,16 +25,23 @@ namespace HelpdeskServerStub
 {
     public class HelpdeskServer
     {
-        class Device { public int Id, CompanyId; public string Key = "", Sos = "", HardwareId = ""; }
+        class Device { public int Id, CompanyId; public string Key = "", Sos = "", HardwareId = "", Nonce = "", Token = ""; }
 
-        readonly string _dataFile;
+        static readonly JsonSerializerOptions DeviceJson = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
+
+        readonly string _dataFile, _devicesFile;
         readonly HttpListener _listener = new HttpListener();
         readonly object _lock = new object();
         readonly Dictionary<string, Device> _devices = new Dictionary<string, Device>();      // key → device
-        readonly Dictionary<string, (string token, string hw, string reply)> _nonces = new Dictionary<string, (string, string, string)>();
         readonly HashSet<string> _acks = new HashSet<string>();                                // "device/alert id"
 
-        public HelpdeskServer(string dataFile) { _dataFile = dataFile; }
+        public HelpdeskServer(string dataFile)
+        {
+            _dataFile = dataFile;
+            _devicesFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dataFile))!, "devices.json");
+            if (File.Exists(_devicesFile))
+                foreach (var d in JsonSerializer.Deserialize<List<Device>>(File.ReadAllText(_devicesFile), DeviceJson)!) _devices[d.Key] = d;
+        }
 
         public static void Main(string[] args)
         {
@@ -225,17 +234,19 @@ namespace HelpdeskServerStub
             if (hw.Length == 0 || nonce.Length == 0) return Err("bad_request");
             lock (_lock)
             {
-                if (_nonces.TryGetValue(nonce, out var used))
-                    return used.token == token && used.hw == hw ? JsonNode.Parse(used.reply)! : Err("nonce_used");
-                var d = new Device { Id = _devices.Count + 1, CompanyId = (int?)c["id"] ?? 0, Key = Secret(), Sos = Secret(), HardwareId = hw };
-                _devices[d.Key] = d;
-                var reply = new JsonObject
+                var d = _devices.Values.FirstOrDefault(x => x.Nonce == nonce);
+                if (d != null && (d.Token != token || d.HardwareId != hw)) return Err("nonce_used");
+                if (d == null)
+                {
+                    d = new Device { Id = _devices.Count + 1, CompanyId = (int?)c["id"] ?? 0, Key = Secret(), Sos = Secret(), HardwareId = hw, Nonce = nonce, Token = token };
+                    _devices[d.Key] = d;
+                    File.WriteAllText(_devicesFile, JsonSerializer.Serialize(_devices.Values.ToList(), DeviceJson));
+                }
+                return new JsonObject
                 {
                     ["ok"] = true, ["company_id"] = d.CompanyId, ["device_id"] = d.Id,
                     ["device_key"] = d.Key, ["sos_secret"] = d.Sos,
                 };
-                _nonces[nonce] = (token, hw, reply.ToJsonString());
-                return reply;
             }
         }
     }

@@ -23,7 +23,7 @@ namespace GalteZa.Tests
     public sealed class Server
     {
         public static readonly Server Shared = new Server();
-        public readonly string Data = Path.Combine(Path.GetTempPath(), "galteza-data-" + Guid.NewGuid().ToString("N") + ".json");
+        public readonly string Data = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "galteza-" + Guid.NewGuid().ToString("N"))).FullName, "data.json");
         public readonly string Base;
         public readonly SystemInfo Si;
         readonly HelpdeskServer _server;
