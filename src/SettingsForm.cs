@@ -6,7 +6,7 @@
  * box), and SetResult shows the outcome the same way the setup dialog does while keeping _company
  * current. Save writes the name and phone, switches the device to the found company when it
  * differs from the saved one, saves the config and closes with an OK result. Titles, labels and
- * text boxes come from SetupForm's helpers.
+ * text boxes, and the result panel's three states, come from SetupForm's helpers.
  */
 using System;
 using System.Drawing;
@@ -210,33 +210,7 @@ namespace GalteZa
             Close();
         }
 
-        /// <summary>
-        /// Switches the result panel between three states: loading (gold, _company cleared), found
-        /// (teal, _company set) and not found (red, _company cleared).
-        /// </summary>
-        private void SetResult(IdentifyResult r, bool loading = false, string message = "")
-        {
-            if (loading)
-            {
-                _company = null;
-                _resultLabel.Text = string.IsNullOrEmpty(message) ? "در حال شناسایی شرکت…" : message;
-                _resultLabel.ForeColor = Theme.GoldOn;
-                _resultPanel.BackColor = Theme.GoldSoft;
-            }
-            else if (r != null)
-            {
-                _company = r;
-                _resultLabel.Text = "شرکت شناسایی شد ✓\r\n" + r.CompanyName;
-                _resultLabel.ForeColor = Theme.TealOn;
-                _resultPanel.BackColor = Theme.TealSoft;
-            }
-            else
-            {
-                _company = null;
-                _resultLabel.Text = "شرکت شناسایی نشد\r\nکد را از کارشناس IT بگیرید";
-                _resultLabel.ForeColor = Theme.RedOn;
-                _resultPanel.BackColor = Theme.RedSoft;
-            }
-        }
+        private void SetResult(IdentifyResult r, bool loading = false, string message = "") =>
+            _company = SetupForm.ShowResult(_resultLabel, _resultPanel, r, loading, message);
     }
 }

@@ -374,33 +374,34 @@ namespace GalteZa
             _btnSearch.Text = "جستجو با کد";
         }
 
+        private void SetResult(IdentifyResult r, bool loading = false, string message = "") =>
+            _company = ShowResult(_resultLabel, _resultPanel, r, loading, message);
+
         /// <summary>
-        /// Switches the result panel between three states: loading (gold, _company cleared), found
-        /// (teal, _company set) and not found (red, _company cleared).
+        /// Switches a result panel between three states: loading (gold), found (teal) and not found
+        /// (red). Returns the company to keep: r when found, null while loading or not found.
         /// </summary>
-        private void SetResult(IdentifyResult r, bool loading = false, string message = "")
+        internal static IdentifyResult ShowResult(Label label, Panel panel, IdentifyResult r, bool loading, string message)
         {
             if (loading)
             {
-                _company = null;
-                _resultLabel.Text = string.IsNullOrEmpty(message) ? "در حال شناسایی شرکت…" : message;
-                _resultLabel.ForeColor = Theme.GoldOn;
-                _resultPanel.BackColor = Theme.GoldSoft;
+                label.Text = string.IsNullOrEmpty(message) ? "در حال شناسایی شرکت…" : message;
+                label.ForeColor = Theme.GoldOn;
+                panel.BackColor = Theme.GoldSoft;
             }
             else if (r != null)
             {
-                _company = r;
-                _resultLabel.Text = "شرکت شناسایی شد ✓\r\n" + r.CompanyName;
-                _resultLabel.ForeColor = Theme.TealOn;
-                _resultPanel.BackColor = Theme.TealSoft;
+                label.Text = "شرکت شناسایی شد ✓\r\n" + r.CompanyName;
+                label.ForeColor = Theme.TealOn;
+                panel.BackColor = Theme.TealSoft;
             }
             else
             {
-                _company = null;
-                _resultLabel.Text = "شرکت شناسایی نشد\r\nکد را از کارشناس IT بگیرید";
-                _resultLabel.ForeColor = Theme.RedOn;
-                _resultPanel.BackColor = Theme.RedSoft;
+                label.Text = "شرکت شناسایی نشد\r\nکد را از کارشناس IT بگیرید";
+                label.ForeColor = Theme.RedOn;
+                panel.BackColor = Theme.RedSoft;
             }
+            return loading ? null : r;
         }
 
         /// <summary>
