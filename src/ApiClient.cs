@@ -427,9 +427,9 @@ namespace GalteZa
                     new KeyValuePair<string, string>("manual_code", manualCode),
                 });
 
-                var resp = await Http.PostAsync(IdentifyUrl, content);
+                using var resp = await Http.PostAsync(IdentifyUrl, content);
                 var json = await resp.Content.ReadAsStringAsync();
-                var doc  = JsonDocument.Parse(json);
+                using var doc  = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
                 // A non-boolean "ok" makes GetBoolean throw, and a missing company_id,

@@ -48,14 +48,15 @@ namespace GalteZa
                     byte[] data = new byte[stream.Length];
                     stream.Read(data, 0, data.Length);
                     // AddMemoryFont takes a pointer to unmanaged memory, so the managed bytes are
-                    // copied into a block allocated here.
+                    // copied into a block allocated here. GDI+ reads that block whenever the font
+                    // is drawn, so it is freed only when adding the font fails.
                     IntPtr ptr  = Marshal.AllocCoTaskMem(data.Length);
                     try
                     {
                         Marshal.Copy(data, 0, ptr, data.Length);
                         _pfc.AddMemoryFont(ptr, data.Length);
                     }
-                    finally { Marshal.FreeCoTaskMem(ptr); }
+                    catch { Marshal.FreeCoTaskMem(ptr); throw; }
                 }
             }
             catch { }

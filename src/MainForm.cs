@@ -442,7 +442,7 @@ namespace GalteZa
                 // The URL is built again because the token, company and name in it may have
                 // changed in the dialog.
                 _currentUrl = ApiClient.BuildTicketUrl(_cfg, _si);
-                _webView.CoreWebView2.Navigate(_currentUrl);
+                _webView.CoreWebView2?.Navigate(_currentUrl);
                 Text          = $"ObneTra Support Client — ثبت تیکت | {_cfg.CompanyName}";
                 _trayIcon.Text = TrayText();
             }
@@ -474,7 +474,7 @@ namespace GalteZa
                 // version or URL cannot end the script. They are still inserted into the HTML
                 // without HTML escaping.
                 var safeHtml = System.Text.Json.JsonSerializer.Serialize(inner);
-                script = "var _t=document.createElement('template');_t.innerHTML=" + safeHtml + ";document.body.insertBefore(_t.content.firstChild,document.body.firstChild);";
+                script = "var _t=document.createElement('template');_t.innerHTML=" + safeHtml + ";document.body.insertBefore(_t.content,document.body.firstChild);";
 
                 // IsDisposed is checked before Invoke because the form may close during the delay
                 // of five seconds or more.

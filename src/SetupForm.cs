@@ -203,6 +203,8 @@ namespace GalteZa
             // Enter runs the search; SuppressKeyPress stops the key from also reaching the text
             // box.
             _txtCode.KeyDown += (s2, e2) => { if (e2.KeyCode == Keys.Return) { e2.SuppressKeyPress = true; _btnSearch.PerformClick(); } };
+            // A company found for an earlier code no longer stands once the code is edited.
+            _txtCode.TextChanged += (s2, e2) => _company = null;
             _btnSearch = Theme.Primary("جستجو با کد", 9f, new Size(116, 30));
             _btnSearch.Click += BtnSearch_Click;
             row.Controls.AddRange(new Control[] { _txtCode, _btnSearch });
@@ -273,8 +275,8 @@ namespace GalteZa
             }
             else if (_step == 1)
             {
-                // A code that was typed but never searched is looked up here, so the user does not
-                // have to press Search first.
+                // A code that was typed but never searched, or edited after its search, is looked up
+                // here, so the user does not have to press Search first.
                 if (_company == null && !string.IsNullOrWhiteSpace(_txtCode.Text))
                 {
                     // تلاش برای شناسایی با کد نوشته‌شده

@@ -479,7 +479,7 @@ namespace GalteZa
         }
 
         /// <summary>
-        /// Returns the first non-empty gateway on the first up, non-loopback adapter, in
+        /// Returns the first non-empty IPv4 gateway on the first up, non-loopback adapter, in
         /// enumeration order; empty if none is found.
         /// </summary>
         private static string GetGateway()
@@ -497,6 +497,9 @@ namespace GalteZa
                         continue;
                     foreach (var gw in nic.GetIPProperties().GatewayAddresses)
                     {
+                        // Ping connects over IPv4 only, so an IPv6 gateway is passed over.
+                        if (gw.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+                            continue;
                         string addr = gw.Address.ToString();
                         if (!string.IsNullOrEmpty(addr) && addr != "0.0.0.0")
                             return addr;

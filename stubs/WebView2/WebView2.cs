@@ -5,6 +5,8 @@
  * raises NavigationCompleted on the UI thread (IsSuccess from the HTTP status, false when the
  * connection fails). No script runs: every script handed in is written to standard output, one
  * line each, so a run can read what the program injected. Host objects are kept by name.
+ * EnsureCoreWebView2Async fails, as without the runtime, when WEBVIEW2_BROWSER_EXECUTABLE_FOLDER
+ * names a folder that does not exist.
  */
 using System;
 using System.Collections.Generic;
@@ -30,6 +32,9 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             // The real control starts its browser process asynchronously; so does this one.
             await Task.Yield();
+            var folder = Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
+            if (!string.IsNullOrEmpty(folder) && !System.IO.Directory.Exists(folder))
+                throw new InvalidOperationException("WebView2 Runtime not found: " + folder);
             CoreWebView2 ??= new CoreWebView2(this);
         }
 

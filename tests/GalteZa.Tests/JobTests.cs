@@ -29,6 +29,10 @@ namespace GalteZa.Tests
                 f.Show();
                 Ui.Field<TextBox>(f, "_txtName").Text = " Sara Ahmadi ";
                 Ui.Click(f, "_btnNext");
+                // A company found for one code is not kept once the code is edited.
+                Ui.Field<TextBox>(f, "_txtCode").Text = "alb-02";
+                Ui.Click(f, "_btnSearch");
+                Assert.True(Ui.Pump(() => Ui.Field<IdentifyResult?>(f, "_company") != null));
                 Ui.Field<TextBox>(f, "_txtCode").Text = "zag-01";
                 Ui.Click(f, "_btnNext");
                 Assert.True(Ui.Pump(() => Ui.Field<int>(f, "_step") == 2));
@@ -85,6 +89,26 @@ namespace GalteZa.Tests
         }
 
         [Fact]
+        public void ForcedUpdateInsertsTheBannerAndTheDimmingLayer()
+        {
+            s.Edit(d => { d["version"]!["version"] = "9.9.9"; d["version"]!["force_update"] = true; });
+            int mark = s.Mark();
+            try
+            {
+                Ui.Run(() =>
+                {
+                    using var f = new MainForm(s.Cfg(), s.Si);
+                    f.Show();
+                    Assert.True(Ui.Pump(() => s.Output(mark).Contains("id=updov"), 20000));
+                });
+                var script = s.Output(mark).Split('\n').First(l => l.Contains("id=updov"));
+                // The template holds the banner, then the layer; both are inserted, not its first child alone.
+                Assert.Contains("insertBefore(_t.content,document.body.firstChild)", script);
+            }
+            finally { s.Reset(); }
+        }
+
+        [Fact]
         public void ServerThatRefusesShowsTheRetryOverlay()
         {
             var cfg = s.Cfg();
@@ -130,6 +154,47 @@ namespace GalteZa.Tests
             Assert.True(Ui.Pump(() => DeviceAuth.HasDevice(cfg), 20000));
             Assert.Contains("[helpdesk] enroll token=" + token2, s.Output());
             Assert.Equal(2, Config.Load().CompanyId);
+        }
+
+        [Fact]
+        public void SavingWithoutTheWebView2RuntimeKeepsTheLoadingOverlay()
+        {
+            var cfg = s.Cfg();
+            Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", "/no-webview2-runtime");
+            try
+            {
+                Ui.Run(() =>
+                {
+                    bool error = false;
+                    Ui.WhenOpen<Form>(m => { error = true; m.Close(); }, "خطای WebView2");
+                    using var f = new MainForm(cfg, s.Si);
+                    f.Show();
+                    Assert.True(Ui.Pump(() => error));
+                    Ui.WhenOpen<SettingsForm>(d => Ui.Click(d, "_btnSave"));
+                    Ui.Field<ContextMenuStrip>(f, "_trayMenu").Items[1].PerformClick();   // تنظیمات
+                    Assert.True(Ui.Field<Panel>(f, "_loadOverlay").Visible);
+                    Assert.Contains(cfg.CompanyName, f.Text);
+                });
+            }
+            finally { Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null); }
+        }
+
+        [Fact]
+        public void ACodeEditedAfterItsSearchSwitchesNoCompany()
+        {
+            var cfg = s.Cfg();
+            Ui.Run(() =>
+            {
+                using var d = new SettingsForm(cfg, s.Si);
+                d.Show();
+                Ui.Field<TextBox>(d, "_txtCode").Text = "alb-02";
+                Ui.Click(d, "_btnSearch");
+                Assert.True(Ui.Pump(() => Ui.Field<IdentifyResult?>(d, "_company") != null));
+                Ui.Field<TextBox>(d, "_txtCode").Text = "zag-01";
+                Ui.Click(d, "_btnSave");
+            });
+            Assert.Equal(1, cfg.CompanyId);
+            Assert.Equal((string)s.Company(0)["token"]!, cfg.ApiToken);
         }
     }
 

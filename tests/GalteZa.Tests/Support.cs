@@ -132,13 +132,13 @@ namespace GalteZa.Tests
             return done();
         }
 
-        /// <summary>Acts on the first form of type T that opens, from inside its modal loop.</summary>
-        public static void WhenOpen<T>(Action<T> act) where T : Form
+        /// <summary>Acts on the first form of type T (with this title, if given) that opens, from inside its modal loop.</summary>
+        public static void WhenOpen<T>(Action<T> act, string? title = null) where T : Form
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
+                var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && (title == null || x.Text == title));
                 if (f == null) return;
                 timer.Stop();
                 act(f);
