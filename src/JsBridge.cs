@@ -22,7 +22,7 @@ namespace GalteZa {
 
         public JsBridge(Config cfg, SystemInfo si, MainForm form) { _cfg = cfg; _si = si; _form = form; }
 
-        // ۳.۳.a: تنها صفحهٔ متعلّق به همین برنامه می‌تواند این متدها را صدا بزند.
+        // تنها صفحهٔ متعلّق به همین برنامه می‌تواند این متدها را صدا بزند.
         // هر تماس اول بررسی می‌شود و اگر صفحه مورد اعتماد نباشد هیچ کاری نمی‌شود.
         bool Ok => _form.PageTrusted;
 

@@ -15,7 +15,7 @@ using System.Windows.Forms;
 
 namespace GalteZa {
     /// <summary>
-    /// ۳.۳.c عکس از صفحه: اجازهٔ کاربر و پیش‌نمایش.
+    /// عکس از صفحه: اجازهٔ کاربر و پیش‌نمایش.
     /// </summary>
     public class ScreenshotForm : Form {
         readonly Bitmap _shot;

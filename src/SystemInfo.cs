@@ -26,7 +26,7 @@ namespace GalteZa
         public string OsInfo { get; } = GetWindowsVersion();
         public string LocalIp { get; } = GetLocalIp();
 
-        // فاز ۱ — اطلاعات سخت‌افزاری
+        // اطلاعات سخت‌افزاری
         public string WindowsVersion { get; } = GetWindowsVersion();
         public string CpuName { get; } = GetCpuName();
         public string RamInfo { get; } = GetRamInfo();
