@@ -280,7 +280,7 @@ namespace GalteZa
             {
                 Timeout = TimeSpan.FromSeconds(8)
             };
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("ObneTraSupportClient/3.3.0 (Windows)");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd($"ObneTraSupportClient/{CurrentVer} (Windows)");
             return http;
         }
 

@@ -42,7 +42,7 @@ namespace GalteZa {
             // Built fresh on every call, so theme, update state and tool status reflect the moment
             // of the query; the object-typed values are serialized by their runtime types.
             var d = new Dictionary<string, object> {
-                ["ver"] = "3.3.0",
+                ["ver"] = ApiClient.CurrentVer,
                 ["caps"] = new[] { "diag", "screenshot", "update", "remote", "notify", "settings", "alerts" },
                 ["theme"] = MainForm.OsDark() ? "dark" : "light",
                 ["update"] = _form.UpdateInfo(),   // مدیریت بروزرسانی از داخل خودِ سایت

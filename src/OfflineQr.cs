@@ -28,7 +28,7 @@ namespace GalteZa {
             if (string.IsNullOrEmpty(secret)) return null;
 
             string json = "{" + string.Join(",", new[] {
-                Q("v")+":"+Q("3.3.0"),
+                Q("v")+":"+Q(ApiClient.CurrentVer),
                 Q("c")+":"+cfg.CompanyId,
                 Q("h")+":"+Q(si.HardwareId),
                 Q("n")+":"+Q(Cut(si.ComputerName,40)),

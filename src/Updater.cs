@@ -51,7 +51,7 @@ namespace GalteZa {
             try {
                 Directory.CreateDirectory(dir);
                 using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-                http.DefaultRequestHeaders.UserAgent.ParseAdd("ObneTraSupportClient/3.3.0 (Windows)");
+                http.DefaultRequestHeaders.UserAgent.ParseAdd($"ObneTraSupportClient/{ApiClient.CurrentVer} (Windows)");
                 // ResponseHeadersRead returns once headers arrive, so the body is streamed in
                 // chunks for progress instead of buffered whole.
                 using var resp = await http.GetAsync(v.InstallerUrl, HttpCompletionOption.ResponseHeadersRead);
