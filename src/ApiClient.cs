@@ -147,7 +147,7 @@ namespace GalteZa
                 };
                 // A missing id reads as 0 and fails here, as does an id such as -3. A kind such as
                 // "reboot" is absent from Kinds and is rejected too.
-                if (c.Id <= 0 || System.Array.IndexOf(Kinds, c.Kind) < 0) return null;
+                if (c.Id <= 0 || Array.IndexOf(Kinds, c.Kind) < 0) return null;
                 if (c.Kind == "remote_request")
                 {
                     // Method object if present (v3.3); without it only a
@@ -159,7 +159,7 @@ namespace GalteZa
                             ? v.GetString() ?? "" : "";
                         // Unknown or missing launch values fall back to "none"; for example, "ssh"
                         // becomes "none".
-                        c.Launch = System.Array.IndexOf(Launches, M("launch")) >= 0 ? M("launch") : "none";
+                        c.Launch = Array.IndexOf(Launches, M("launch")) >= 0 ? M("launch") : "none";
                         // Only the two listed values pass through unchanged; anything else,
                         // including "REQUIRED" with different case, becomes "no".
                         c.AskId = (M("ask_id") is "optional" or "required") ? M("ask_id") : "no";

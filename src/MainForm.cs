@@ -283,7 +283,7 @@ namespace GalteZa
                 var diag = string.Join("\n", parts);
 
                 // escape for embedding in JS string
-                var escaped = System.Text.Json.JsonSerializer.Serialize(diag);
+                var escaped = JsonSerializer.Serialize(diag);
                 var js      = $"window._qualefen_diag={escaped};";
                 _webView.CoreWebView2.ExecuteScriptAsync(js);
             }
@@ -473,13 +473,13 @@ namespace GalteZa
                 // The whole HTML is serialised into a JS string literal, so quotes in the server's
                 // version or URL cannot end the script. They are still inserted into the HTML
                 // without HTML escaping.
-                var safeHtml = System.Text.Json.JsonSerializer.Serialize(inner);
+                var safeHtml = JsonSerializer.Serialize(inner);
                 script = "var _t=document.createElement('template');_t.innerHTML=" + safeHtml + ";document.body.insertBefore(_t.content,document.body.firstChild);";
 
                 // IsDisposed is checked before Invoke because the form may close during the delay
                 // of five seconds or more.
                 if (!IsDisposed)
-                    Invoke(new System.Action(() => _webView.CoreWebView2.ExecuteScriptAsync(script)));
+                    Invoke(new Action(() => _webView.CoreWebView2.ExecuteScriptAsync(script)));
             }
             catch { }
         }

@@ -322,7 +322,7 @@ namespace GalteZa
             string raw = "";
             try
             {
-                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+                using var key = Registry.LocalMachine.OpenSubKey(
                     @"SOFTWARE\Microsoft\Cryptography");
                 raw = key?.GetValue("MachineGuid")?.ToString() ?? "";
             }
@@ -333,7 +333,7 @@ namespace GalteZa
                 raw = $"{ComputerName}|{WindowsUser}";
 
             using var sha = System.Security.Cryptography.SHA256.Create();
-            byte[] hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(raw));
+            byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(raw));
             // BitConverter writes "AB-CD-..."; removing the dashes leaves 64 hex characters, of
             // which 16 are kept.
             return BitConverter.ToString(hash).Replace("-", "").Substring(0, 16);
@@ -430,7 +430,7 @@ namespace GalteZa
             // ---- 4. پروکسی ----
             try
             {
-                using var ir = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+                using var ir = Registry.CurrentUser.OpenSubKey(
                     @"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
                 object? pe = ir?.GetValue("ProxyEnable");
                 // ProxyEnable is a DWORD, which the registry API returns boxed as int; any other
