@@ -131,7 +131,7 @@ namespace GalteZa
                 _loadLabel.SetBounds(0, h / 2 - 60, w, 50);
                 // Centres the button horizontally and places it just below the label, which ends
                 // 10 px above the middle.
-                _retryBtn.Location = new Point((w - _retryBtn.Width) / 2, h / 2 + 0);
+                _retryBtn.Location = new Point((w - _retryBtn.Width) / 2, h / 2);
             };
             Controls.Add(_loadOverlay);
             // The overlay is added after the WebView and brought to the front so it covers the
@@ -502,11 +502,11 @@ namespace GalteZa
                 };
             }
             var s = Parse(server);
-            var c2 = Parse(current);
+            var cur = Parse(current);
             for (int i = 0; i < 3; i++)
             {
-                if (s[i] > c2[i]) return true;
-                if (s[i] < c2[i]) return false;
+                if (s[i] > cur[i]) return true;
+                if (s[i] < cur[i]) return false;
             }
             // Equal versions are not newer, so no banner is shown.
             return false;
