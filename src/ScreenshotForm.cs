@@ -5,12 +5,10 @@
  * The preview only borrows the bitmap, which CaptureAndConfirm disposes after encoding.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace GalteZa {

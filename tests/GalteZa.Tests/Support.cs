@@ -11,7 +11,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using GalteZa;
 using HelpdeskServerStub;
 using Xunit;
 
